@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.Core;
+using TaleWorlds.Localization;
+using TaleWorlds.MountAndBlade;
+using Xunit;
+
+namespace AIValuesLife.Tests
+{
+    public class BattleTests
+    {
+        private readonly StringWriter notifications = new StringWriter();
+        private readonly MBSubModuleBase module = Program.LoadModule();
+        private readonly CampaignGameStarter starter;
+
+        public BattleTests()
+        {
+            Console.SetOut(notifications);
+            MobileParty.MainParty = null;
+            MBRandom.Random = new FixedRandom(.05);
+            starter = Program.StartCampaign(module);
+        }
+
+        private class FixedRandom : Random
+        {
+            private readonly double value;
+
+            public FixedRandom(double value) => this.value = value;
+
+            public override double NextDouble() => value;
+        }
+
+        private static MapEvent Fight(Hero attacker, Hero defender, MapEvent.BattleTypes type = MapEvent.BattleTypes.FieldBattle)
+        {
+            MapEvent mapEvent = Program.StartBattle(type, attacker.PartyBelongedTo, defender.PartyBelongedTo);
+            CampaignEvents.MapEventEnded.Invoke(mapEvent);
+            return mapEvent;
+        }
+
+        [Fact]
+        public void OutnumberedDefenderSurrendersAndABraveOneIsKilled()
+        {
+            Hero coward = Program.Lord("Coward", 100, 0);
+            Hero brave = Program.Lord("Brave", 150, 1);
+
+            Assert.True(Fight(Program.Lord("Attacker", 300, 0), coward).DefenderSide.IsSurrendered);
+            Assert.False(Fight(Program.Lord("Attacker", 300, 0), brave).DefenderSide.IsSurrendered);
+            Assert.Equal(Hero.CharacterStates.Active, coward.HeroState);
+            Assert.Equal(Hero.CharacterStates.Dead, brave.HeroState);
+            Assert.Equal("Coward surrendered to Attacker\nBrave was killed in battle against the army of Attacker\n", notifications.ToString());
+        }
+
+        [Theory]
+        [InlineData(-1, 299, .3, true)]
+        [InlineData(0, 149, .3, true)]
+        [InlineData(0, 150, .3, false)]
+        [InlineData(1, 99, .3, true)]
+        [InlineData(1, 100, .3, false)]
+        [InlineData(0, 100, .4, false)]
+        public void ValorMovesTheSurrenderThreshold(int valor, int defenders, double random, bool surrenders)
+        {
+            MBRandom.Random = new FixedRandom(random);
+
+            Assert.Equal(surrenders, Fight(Program.Lord("A", 300, 0), Program.Lord("D", defenders, valor)).DefenderSide.IsSurrendered);
+        }
+
+        [Fact]
+        public void NoSurrenderWhenThePlayerAttacksAndNothingInABattleOfTypeNone()
+        {
+            Hero player = Program.Lord("Player", 300, 0);
+            Hero defender = Program.Lord("D", 50, 1);
+            MobileParty.MainParty = player.PartyBelongedTo;
+
+            Assert.False(Fight(player, Program.Lord("D", 50, 0)).DefenderSide.IsSurrendered);
+            MobileParty.MainParty = null;
+            Assert.False(Fight(Program.Lord("A", 300, 0), defender, MapEvent.BattleTypes.None).DefenderSide.IsSurrendered);
+            Assert.Equal(Hero.CharacterStates.Active, defender.HeroState);
+        }
+
+        [Theory]
+        [InlineData(100, 1, 200, 0, true, false)]
+        [InlineData(100, 0, 200, 1, false, false)]
+        [InlineData(100, 1, 100, 1, false, true)]
+        [InlineData(100, 0, 100, -1, false, false)]
+        [InlineData(300, 1, 150, 1, false, true)]
+        public void ValorAndTroopRatioSetTheRiskOfDeath(int attackers, int attackerValor, int defenders, int defenderValor, bool attackerDies, bool defenderDies)
+        {
+            Hero attacker = Program.Lord("A", attackers, attackerValor);
+            Hero defender = Program.Lord("D", defenders, defenderValor);
+
+            Fight(attacker, defender);
+            Assert.Equal(attackerDies, attacker.HeroState == Hero.CharacterStates.Dead);
+            Assert.Equal(defenderDies, defender.HeroState == Hero.CharacterStates.Dead);
+        }
+
+        [Fact]
+        public void APartyWithoutALeaderHeroIsPassedOver()
+        {
+            var bandits = new MobileParty(new TextObject("Bandits"));
+            bandits.AddElementToMemberRoster(new CharacterObject(), 200, false);
+
+            CampaignEvents.MapEventEnded.Invoke(Program.StartBattle(MapEvent.BattleTypes.FieldBattle, Program.Lord("Attacker", 100, 1).PartyBelongedTo, bandits));
+            Assert.Equal("Attacker was killed in battle against the army of Bandits\n", notifications.ToString());
+        }
+    }
+}
