@@ -13,7 +13,7 @@ public static class Program
     {
         if (args.Length == 0)
         {
-            Console.WriteLine("usage: Example ATTACKERS:VALOR/DEFENDERS:VALOR... (for example 300:0/50:1)");
+            Console.WriteLine("usage: Example ATTACKERS:VALOR/DEFENDERS:VALOR...");
             return 1;
         }
         MBSubModuleBase module = LoadModule();
@@ -23,7 +23,7 @@ public static class Program
             int[] sides = args[n - 1].Split('/', ':').Select(int.Parse).ToArray();
             Hero attacker = Lord("Attacker " + n, sides[0], sides[1]);
             Hero defender = Lord("Defender " + n, sides[2], sides[3]);
-            MapEvent mapEvent = StartBattle(MapEvent.BattleTypes.FieldBattle, attacker.PartyBelongedTo, defender.PartyBelongedTo);
+            MapEvent mapEvent = StartBattle(attacker.PartyBelongedTo, defender.PartyBelongedTo);
             starter = SaveAndLoad(module, starter);
             CampaignEvents.MapEventEnded.Invoke(mapEvent);
             Console.WriteLine($"Battle {n}: {attacker.Name} {Fate(attacker)}, {defender.Name} {Fate(defender)}, " +
@@ -59,7 +59,7 @@ public static class Program
         return hero;
     }
 
-    public static MapEvent StartBattle(MapEvent.BattleTypes type, MobileParty attacker, MobileParty defender)
+    public static MapEvent StartBattle(MobileParty attacker, MobileParty defender, MapEvent.BattleTypes type = MapEvent.BattleTypes.FieldBattle)
     {
         var mapEvent = new MapEvent(type, attacker.Party, defender.Party);
         CampaignEvents.MapEventStarted.Invoke(mapEvent, attacker.Party, defender.Party);

@@ -1,6 +1,5 @@
-// Stands in for the TaleWorlds assemblies of Mount & Blade II: Bannerlord, which the mod builds against in the game.
+// Stands in for the TaleWorlds assemblies of Mount & Blade II: Bannerlord.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -114,13 +113,9 @@ namespace TaleWorlds.SaveSystem
         {
         }
 
-        protected virtual void DefineClassTypes()
-        {
-        }
+        protected abstract void DefineClassTypes();
 
-        protected virtual void DefineContainerDefinitions()
-        {
-        }
+        protected abstract void DefineContainerDefinitions();
 
         protected void AddClassDefinition(Type type, int saveId) => types.Add(type);
 
@@ -141,8 +136,8 @@ namespace TaleWorlds.CampaignSystem
     {
         public Campaign()
         {
-            CampaignEvents.MapEventStarted = new MbEvent<MapEvent, PartyBase, PartyBase>();
-            CampaignEvents.MapEventEnded = new MbEvent<MapEvent>();
+            CampaignEvents.MapEventStarted = new MbEvent<Action<MapEvent, PartyBase, PartyBase>>();
+            CampaignEvents.MapEventEnded = new MbEvent<Action<MapEvent>>();
         }
     }
 
@@ -186,7 +181,7 @@ namespace TaleWorlds.CampaignSystem
             {
                 if (!saveableTypes.Contains(typeof(T)))
                 {
-                    throw new InvalidOperationException(typeof(T) + " is not a saveable type");
+                    throw new InvalidOperationException(typeof(T).Name);
                 }
                 values[key] = data;
             }
@@ -197,29 +192,20 @@ namespace TaleWorlds.CampaignSystem
         }
     }
 
-    public class MbEvent<T>
+    public class MbEvent<T> where T : Delegate
     {
-        private readonly List<Action<T>> listeners = new List<Action<T>>();
+        private readonly List<T> listeners = new List<T>();
 
-        public void AddNonSerializedListener(object owner, Action<T> action) => listeners.Add(action);
+        public void AddNonSerializedListener(object owner, T action) => listeners.Add(action);
 
-        public void Invoke(T t) => listeners.ForEach(listener => listener(t));
-    }
-
-    public class MbEvent<T1, T2, T3>
-    {
-        private readonly List<Action<T1, T2, T3>> listeners = new List<Action<T1, T2, T3>>();
-
-        public void AddNonSerializedListener(object owner, Action<T1, T2, T3> action) => listeners.Add(action);
-
-        public void Invoke(T1 t1, T2 t2, T3 t3) => listeners.ForEach(listener => listener(t1, t2, t3));
+        public void Invoke(params object[] args) => listeners.ForEach(listener => listener.DynamicInvoke(args));
     }
 
     public static class CampaignEvents
     {
-        public static MbEvent<MapEvent, PartyBase, PartyBase> MapEventStarted { get; internal set; }
+        public static MbEvent<Action<MapEvent, PartyBase, PartyBase>> MapEventStarted { get; internal set; }
 
-        public static MbEvent<MapEvent> MapEventEnded { get; internal set; }
+        public static MbEvent<Action<MapEvent>> MapEventEnded { get; internal set; }
     }
 
     public class MapEvent
@@ -305,40 +291,25 @@ namespace TaleWorlds.CampaignSystem
 
         public void AddElementToMemberRoster(CharacterObject element, int numberToAdd, bool insertAtFront)
         {
-            MemberRoster.AddToCounts(element, numberToAdd);
+            TroopRosterElement troop = MemberRoster.Find(x => x.Character == element);
+            if (troop == null)
+            {
+                MemberRoster.Add(troop = new TroopRosterElement { Character = element });
+            }
+            troop.Number += numberToAdd;
+            MemberRoster.RemoveAll(x => x.Number == 0);
             if (element.IsHero)
             {
-                element.HeroObject.PartyBelongedTo = MemberRoster.Any(x => x.Character == element) ? this : null;
+                element.HeroObject.PartyBelongedTo = numberToAdd > 0 ? this : null;
             }
         }
 
         public void RemoveParty() => IsActive = false;
     }
 
-    public class TroopRoster : IEnumerable<TroopRosterElement>
+    public class TroopRoster : List<TroopRosterElement>
     {
-        private readonly List<TroopRosterElement> elements = new List<TroopRosterElement>();
-
-        public int TotalManCount => elements.Sum(element => element.Number);
-
-        internal void AddToCounts(CharacterObject character, int number)
-        {
-            TroopRosterElement element = elements.Find(x => x.Character == character);
-            if (element == null)
-            {
-                element = new TroopRosterElement { Character = character };
-                elements.Add(element);
-            }
-            element.Number += number;
-            if (element.Number == 0)
-            {
-                elements.Remove(element);
-            }
-        }
-
-        public IEnumerator<TroopRosterElement> GetEnumerator() => elements.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public int TotalManCount => this.Sum(element => element.Number);
     }
 
     public class TroopRosterElement

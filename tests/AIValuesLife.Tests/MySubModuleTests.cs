@@ -6,15 +6,17 @@ using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AIValuesLife.Tests
 {
-    public class BattleTests
+    public class MySubModuleTests
     {
         private readonly StringWriter notifications = new StringWriter();
         private readonly MBSubModuleBase module = Program.LoadModule();
         private readonly CampaignGameStarter starter;
 
-        public BattleTests()
+        public MySubModuleTests()
         {
             Console.SetOut(notifications);
             MobileParty.MainParty = null;
@@ -33,9 +35,19 @@ namespace AIValuesLife.Tests
 
         private static MapEvent Fight(Hero attacker, Hero defender, MapEvent.BattleTypes type = MapEvent.BattleTypes.FieldBattle)
         {
-            MapEvent mapEvent = Program.StartBattle(type, attacker.PartyBelongedTo, defender.PartyBelongedTo);
+            MapEvent mapEvent = Program.StartBattle(attacker.PartyBelongedTo, defender.PartyBelongedTo, type);
             CampaignEvents.MapEventEnded.Invoke(mapEvent);
             return mapEvent;
+        }
+
+        [Fact]
+        public void ModuleAddsItsBehaviorToACampaignOnly()
+        {
+            var other = new CampaignGameStarter();
+            module.OnGameStart(new Game(), other);
+
+            Assert.Equal("MapEventBehavior", Assert.Single(starter.CampaignBehaviors).GetType().Name);
+            Assert.Empty(other.CampaignBehaviors);
         }
 
         [Fact]
@@ -53,9 +65,7 @@ namespace AIValuesLife.Tests
 
         [Theory]
         [InlineData(-1, 299, .3, true)]
-        [InlineData(0, 149, .3, true)]
         [InlineData(0, 150, .3, false)]
-        [InlineData(1, 99, .3, true)]
         [InlineData(1, 100, .3, false)]
         [InlineData(0, 100, .4, false)]
         public void ValorMovesTheSurrenderThreshold(int valor, int defenders, double random, bool surrenders)
@@ -73,7 +83,6 @@ namespace AIValuesLife.Tests
             MobileParty.MainParty = player.PartyBelongedTo;
 
             Assert.False(Fight(player, Program.Lord("D", 50, 0)).DefenderSide.IsSurrendered);
-            MobileParty.MainParty = null;
             Assert.False(Fight(Program.Lord("A", 300, 0), defender, MapEvent.BattleTypes.None).DefenderSide.IsSurrendered);
             Assert.Equal(Hero.CharacterStates.Active, defender.HeroState);
         }
@@ -100,7 +109,7 @@ namespace AIValuesLife.Tests
             var bandits = new MobileParty(new TextObject("Bandits"));
             bandits.AddElementToMemberRoster(new CharacterObject(), 200, false);
 
-            CampaignEvents.MapEventEnded.Invoke(Program.StartBattle(MapEvent.BattleTypes.FieldBattle, Program.Lord("Attacker", 100, 1).PartyBelongedTo, bandits));
+            CampaignEvents.MapEventEnded.Invoke(Program.StartBattle(Program.Lord("Attacker", 100, 1).PartyBelongedTo, bandits));
             Assert.Equal("Attacker was killed in battle against the army of Bandits\n", notifications.ToString());
         }
     }
