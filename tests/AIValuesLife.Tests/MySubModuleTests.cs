@@ -112,5 +112,37 @@ namespace AIValuesLife.Tests
             CampaignEvents.MapEventEnded.Invoke(Program.StartBattle(Program.Lord("Attacker", 100, 1).PartyBelongedTo, bandits));
             Assert.Equal("Attacker was killed in battle against the army of Bandits\n", notifications.ToString());
         }
+
+        [Fact]
+        public void AKilledLeaderLosesHisTiesAndHisPartyPassesToAnotherHeroOrIsDisbandedUnlessACaravanAndIsRemovedWhenEmpty()
+        {
+            CampaignTime.Now = new CampaignTime { ToDays = 40 };
+            Hero chief = Program.Lord("Chief", 150, 1);
+            var son = new Hero("Son");
+            var clan = new Clan { Heroes = { chief, new Hero("Daughter") { IsFemale = true }, son } };
+            clan.SetLeader(chief);
+            chief.Clan = chief.CompanionOf = clan;
+            chief.IsMinorFactionHero = true;
+            chief.Spouse = new Hero("Wife");
+            chief.PartyBelongedToAsPrisoner = new MobileParty(null).Party;
+            MobileParty party = chief.PartyBelongedTo;
+            party.AddElementToMemberRoster(son.CharacterObject, 1, false);
+            Hero trader = Program.Lord("Trader", 150, 1);
+            MobileParty caravan = trader.PartyBelongedTo;
+            caravan.IsCaravan = true;
+            Hero alone = Program.Lord("Alone", 1, 1);
+            MobileParty empty = alone.PartyBelongedTo;
+
+            Fight(Program.Lord("A", 300, 0), chief);
+            Fight(Program.Lord("A", 300, 0), trader);
+            Fight(alone, Program.Lord("D", 300, 0));
+            Assert.Equal(40, chief.DeathDay.ToDays);
+            Assert.All(new object[] { chief.Spouse, chief.PartyBelongedToAsPrisoner, chief.CompanionOf }, Assert.Null);
+            Assert.Same(son, clan.Leader);
+            Assert.Same(son, party.LeaderHero);
+            Assert.Equal(150, party.MemberRoster.TotalManCount);
+            Assert.Equal(new[] { false, false, true }, new[] { party.IsDisbanding, caravan.IsDisbanding, empty.IsDisbanding });
+            Assert.Equal(new[] { true, true, false }, new[] { party.IsActive, caravan.IsActive, empty.IsActive });
+        }
     }
 }
