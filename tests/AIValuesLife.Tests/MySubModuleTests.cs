@@ -144,5 +144,20 @@ namespace AIValuesLife.Tests
             Assert.Equal(new[] { false, false, true }, new[] { party.IsDisbanding, caravan.IsDisbanding, empty.IsDisbanding });
             Assert.Equal(new[] { true, true, false }, new[] { party.IsActive, caravan.IsActive, empty.IsActive });
         }
+
+        [Fact]
+        public void ASurrenderSurvivesASaveAndLoad()
+        {
+            Hero surrendered = Program.Lord("Surrendered", 50, 1);
+            Hero fought = Program.Lord("Fought", 150, 1);
+            MapEvent first = Program.StartBattle(Program.Lord("A", 300, 0).PartyBelongedTo, surrendered.PartyBelongedTo);
+            MapEvent second = Program.StartBattle(Program.Lord("A", 300, 0).PartyBelongedTo, fought.PartyBelongedTo);
+
+            Program.SaveAndLoad(module, starter);
+            CampaignEvents.MapEventEnded.Invoke(first);
+            CampaignEvents.MapEventEnded.Invoke(second);
+            Assert.Equal(Hero.CharacterStates.Active, surrendered.HeroState);
+            Assert.Equal(Hero.CharacterStates.Dead, fought.HeroState);
+        }
     }
 }
