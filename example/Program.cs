@@ -11,11 +11,6 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        if (args.Length == 0)
-        {
-            Console.WriteLine("usage: Example ATTACKERS:VALOR/DEFENDERS:VALOR...");
-            return 1;
-        }
         MBSubModuleBase module = LoadModule();
         CampaignGameStarter starter = StartCampaign(module);
         for (int n = 1; n <= args.Length; n++)
