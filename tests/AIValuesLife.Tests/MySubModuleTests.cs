@@ -19,7 +19,6 @@ namespace AIValuesLife.Tests
         public MySubModuleTests()
         {
             Console.SetOut(notifications);
-            MobileParty.MainParty = null;
             MBRandom.Random = new FixedRandom(.05);
             starter = Program.StartCampaign(module);
         }
@@ -76,7 +75,7 @@ namespace AIValuesLife.Tests
         }
 
         [Fact]
-        public void NoSurrenderWhenThePlayerAttacksAndNothingInABattleOfTypeNone()
+        public void NoSurrenderInThePlayersBattlesNoPlayerDeathAndNothingInABattleOfTypeNone()
         {
             Hero player = Program.Lord("Player", 300, 0);
             Hero defender = Program.Lord("D", 50, 1);
@@ -84,7 +83,8 @@ namespace AIValuesLife.Tests
 
             Assert.False(Fight(player, Program.Lord("D", 50, 0)).DefenderSide.IsSurrendered);
             Assert.False(Fight(Program.Lord("A", 300, 0), defender, MapEvent.BattleTypes.None).DefenderSide.IsSurrendered);
-            Assert.Equal(Hero.CharacterStates.Active, defender.HeroState);
+            Assert.False(Fight(Program.Lord("A", 900, 0), player).DefenderSide.IsSurrendered);
+            Assert.All(new[] { defender, player }, hero => Assert.Equal(Hero.CharacterStates.Active, hero.HeroState));
         }
 
         [Theory]

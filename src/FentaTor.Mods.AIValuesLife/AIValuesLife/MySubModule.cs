@@ -43,7 +43,7 @@ namespace AIValuesLife
             {
                 if (mapEvent.EventType != MapEvent.BattleTypes.None 
                     && !mapEvents.Any(x => x.MapEvent.Id == mapEvent.Id)
-                    && partyBase1 != PartyBase.MainParty)
+                    && partyBase1 != PartyBase.MainParty && partyBase2 != PartyBase.MainParty)
                 {
                     var mapEventInfo = new MapEventInfo(mapEvent, AIEvaluateSurrender(mapEvent));
                     mapEvents.Add(mapEventInfo);
@@ -100,7 +100,7 @@ namespace AIValuesLife
 
         private void AIEvaluateDeathInBattle(PartyBase partyBase, MapEvent mapEvent, bool isDefender)
         {
-            if (partyBase == null)
+            if (partyBase == null || partyBase == PartyBase.MainParty)
             {
                 return;
             }
