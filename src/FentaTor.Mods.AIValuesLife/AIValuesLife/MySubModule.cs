@@ -363,22 +363,19 @@ namespace AIValuesLife
 
             internal static void DisplayNotification(string msg)
             {
-                var textObject = new TextObject(msg, null);
-                InformationManager.AddQuickInformation(textObject, 0, null, "");
+                InformationManager.AddQuickInformation(new TextObject(msg, null), 0, null, "");
             }
 
 
             internal static void DisplayMessage(string msg)
             {
-                var informationMessage = new InformationMessage(msg);
-                InformationManager.DisplayMessage(informationMessage);
+                InformationManager.DisplayMessage(new InformationMessage(msg));
             }
 
 
             internal static void DisplayMessage(string msg, Color color)
             {
-                var informationMessage = new InformationMessage(msg, color);
-                InformationManager.DisplayMessage(informationMessage);
+                InformationManager.DisplayMessage(new InformationMessage(msg, color));
             }
 
         }
