@@ -39,11 +39,11 @@ namespace AIValuesLife
 
         public override void RegisterEvents()
         {
-            CampaignEvents.MapEventStarted.AddNonSerializedListener(this, (mapEvent, partyBase1, partyBase2) =>
+            CampaignEvents.MapEventStarted.AddNonSerializedListener(this, (mapEvent, attackerParty, defenderParty) =>
             {
                 if (mapEvent.EventType != MapEvent.BattleTypes.None 
                     && !mapEvents.Any(x => x.MapEvent.Id == mapEvent.Id)
-                    && partyBase1 != PartyBase.MainParty && partyBase2 != PartyBase.MainParty)
+                    && attackerParty != PartyBase.MainParty && defenderParty != PartyBase.MainParty)
                 {
                     var mapEventInfo = new MapEventInfo(mapEvent, AIEvaluateSurrender(mapEvent));
                     mapEvents.Add(mapEventInfo);
@@ -229,12 +229,12 @@ namespace AIValuesLife
             // Higher risk of surrender if defender has less troops
             if (defenderSide.TroopCount < attackerSide.TroopCount / riskLevel && MBRandom.RandomFloat < .4f)
             {
-                var partyLeader = attackerSide.LeaderParty;
+                var leaderParty = attackerSide.LeaderParty;
                 MessageHelper.DisplayNotification(
                     string.Concat(
                         hero.Name.ToString(), 
                         " surrendered to ", 
-                        (partyLeader == null) ? "Null" : partyLeader.Name.ToString())
+                        (leaderParty == null) ? "Null" : leaderParty.Name.ToString())
                 );
                     
                 defenderSide.Surrender();
@@ -264,18 +264,18 @@ namespace AIValuesLife
             {
                 if (partyBelongedTo.LeaderHero == victim)
                 {
-                    bool flag = false;
+                    bool newLeaderFound = false;
                     foreach (TroopRosterElement troopRosterElement in partyBelongedTo.MemberRoster)
                     {
                         if (troopRosterElement.Character.IsHero && troopRosterElement.Character != victim.CharacterObject)
                         {
                             partyBelongedTo.ChangePartyLeader(troopRosterElement.Character, true);
-                            flag = true;
+                            newLeaderFound = true;
                             break;
                         }
                     }
 
-                    if ((!flag || victim == Hero.MainHero) && disbandVictimParty && !partyBelongedTo.IsCaravan &&
+                    if ((!newLeaderFound || victim == Hero.MainHero) && disbandVictimParty && !partyBelongedTo.IsCaravan &&
                         partyBelongedTo.IsActive)
                     {
                         TaleWorlds.CampaignSystem.Actions.DisbandPartyAction.ApplyDisband(partyBelongedTo);
